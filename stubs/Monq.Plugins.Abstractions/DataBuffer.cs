@@ -1,5 +1,4 @@
-// Stands in for the host's data buffer, which sends each record on to the stream named by the
-// stream key: here each record is written as one line to a TextWriter.
+// Stands in for the host's data buffer, which sends records to the stream key's stream: here each is a line on a TextWriter.
 using System.Text;
 using Monq.Plugins.Abstractions.Models;
 
