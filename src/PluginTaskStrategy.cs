@@ -228,8 +228,8 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
         Null => null,
         Integer32 integer32 => integer32.ToInt32(),
         TimeTicks timeTicks => timeTicks.ToUInt32(),
-        TrapV1Pdu trapV1Pud => TrapV1ToJson(trapV1Pud),
-        TrapV2Pdu trapV2Pud => TrapV2ToJson(trapV2Pud),
+        TrapV1Pdu trapV1 => TrapV1ToJson(trapV1),
+        TrapV2Pdu trapV2 => TrapV2ToJson(trapV2),
         _ => data.ToString(),
     };
 
