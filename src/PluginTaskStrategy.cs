@@ -125,7 +125,7 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
             JsonNode.Parse(JsonSerializer.Serialize(config.CustomFields))
                 ?.AsObject();
 
-        var bufferSettings = new BufferInputSettings(
+        return new BufferInputSettings(
             config.BufferInputName ?? $"snmpTrap.{config.TaskId}",
             config.StreamKey,
             config.BufferType,
@@ -134,7 +134,6 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
             ChunkSize = config.ChunkSize,
             HandleRecord = record => Task.FromResult(Parse(record, customFields))
         };
-        return bufferSettings;
     }
 
     private byte[] Parse(byte[] data, JsonObject? customFields)
